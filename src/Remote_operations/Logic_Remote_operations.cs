@@ -25,7 +25,7 @@ namespace Remote_operations
             log = _log;
             idu = _idu;
             // The worker thread is only started when the configured connection string name does
-            // not contain "test"; otherwise GetStatus, Dispose and Restart find no thread.
+            // not contain "test"; otherwise GetStatus answers false and Dispose has nothing to stop.
             if (!ConfigurationSettings.AppSettings["TPVConnectionStringName"].ToString().Contains("test"))
             {
                 checkRemote_operations = new Thread(CheckRemote_operations);
@@ -155,7 +155,7 @@ namespace Remote_operations
             try
             {
                 stop = true;
-                if (Thread.CurrentThread != checkRemote_operations)
+                if (checkRemote_operations != null && Thread.CurrentThread != checkRemote_operations)
                     checkRemote_operations.Join();
             }
             catch (Exception ex)
@@ -168,7 +168,7 @@ namespace Remote_operations
         {
             try
             {
-                return checkRemote_operations.IsAlive;
+                return checkRemote_operations != null && checkRemote_operations.IsAlive;
             }
             catch (Exception ex)
             {
@@ -177,13 +177,13 @@ namespace Remote_operations
         }
 
         /// <summary>
-        /// Starts a new worker thread; calling this while the old one still runs leaves two loops
-        /// sending the same records.
+        /// Stops the running worker thread, if any, and starts a new one.
         /// </summary>
         public void Restart()
         {
             try
             {
+                Dispose();
                 stop = false;
                 checkRemote_operations = new Thread(CheckRemote_operations);
                 checkRemote_operations.Priority = ThreadPriority.Lowest;
