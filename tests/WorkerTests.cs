@@ -116,7 +116,6 @@ namespace Tests
             Assert.Equal("1 1 ", WaitDone(Insert("addVenta", "{\"total\":1}")));
             foreach (string id in ((string)Sql("SELECT GROUP_CONCAT(id) FROM information_schema.processlist WHERE db = DATABASE() AND id <> CONNECTION_ID()")).Split(','))
                 Sql("KILL @0", id);
-            Thread.Sleep(3000);
             Assert.Equal("1 1 ", WaitDone(Insert("addVenta", "{\"total\":2}")));
             Assert.Contains("INFO Connection must be valid and open", File.ReadAllText(logPath));
         }
