@@ -37,7 +37,7 @@ namespace Tests
 
         public void Dispose()
         {
-            worker.Dispose();
+            worker?.Dispose();
         }
 
         static object Sql(string sql, params object[] values)
@@ -114,10 +114,48 @@ namespace Tests
         {
             Start(Login());
             Assert.Equal("1 1 ", WaitDone(Insert("addVenta", "{\"total\":1}")));
-            foreach (string id in ((string)Sql("SELECT GROUP_CONCAT(id) FROM information_schema.processlist WHERE db = DATABASE() AND id <> CONNECTION_ID()")).Split(','))
-                Sql("KILL @0", id);
+            KillConnections();
             Assert.Equal("1 1 ", WaitDone(Insert("addVenta", "{\"total\":2}")));
             Assert.Contains("INFO Connection must be valid and open", File.ReadAllText(logPath));
+            // Lost in the middle of a pass, between a send and its save.
+            Sql("INSERT INTO remote_operations (url, post) SELECT @0, '{}' FROM seq_1_to_200", url.Replace("validateTPV", "addVenta"));
+            while (Sql("SELECT COUNT(*) FROM remote_operations WHERE NOT done").Equals(200L))
+                Thread.Sleep(50);
+            KillConnections();
+            Assert.Equal("1 1 ", WaitDone(Sql("SELECT MAX(id) FROM remote_operations")));
+            Assert.True(worker.GetStatus());
+        }
+
+        static void KillConnections()
+        {
+            foreach (string id in ((string)Sql("SELECT GROUP_CONCAT(id) FROM information_schema.processlist WHERE db = DATABASE() AND id <> CONNECTION_ID()")).Split(','))
+                Sql("KILL @0", id);
+        }
+
+        [Fact]
+        public void BriefOutageIsWaitedOut()
+        {
+            Start(Login());
+            Sql("RENAME TABLE remote_operations TO remote_operations_away");
+            Thread.Sleep(2000);
+            Sql("RENAME TABLE remote_operations_away TO remote_operations");
+            Assert.Equal("1 1 ", WaitDone(Insert("addVenta", "{\"total\":5}")));
+            Assert.True(worker.GetStatus());
+        }
+
+        [Fact]
+        public void TestConnectionNameStartsNoWorker()
+        {
+            string config = Path.GetTempFileName();
+            File.WriteAllText(config, File.ReadAllText(AppDomain.CurrentDomain.SetupInformation.ConfigurationFile).Replace("value=\"TPV\"", "value=\"TPVtest\""));
+            AppDomain domain = AppDomain.CreateDomain("test", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config });
+            domain.DoCallBack(() =>
+            {
+                Logic_Remote_operations unstarted = new Logic_Remote_operations(null, null, null);
+                Assert.False(unstarted.GetStatus());
+                unstarted.Dispose();
+            });
+            AppDomain.Unload(domain);
         }
 
         [Fact]

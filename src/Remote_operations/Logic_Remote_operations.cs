@@ -131,13 +131,25 @@ namespace Remote_operations
                 }
                 catch (Exception e)
                 {
-                    // Only errors that CheckError could handle are logged, at INFO level; a lost
-                    // database connection resets the repository, and a rejected session id
-                    // triggers a new login.
+                    // Errors that CheckError could handle are logged at INFO level, the rest at
+                    // ERROR; a lost database connection resets the repository, and a rejected
+                    // session id triggers a new login.
                     if (CheckError(e))
                         log.WriteLog(csLog.LogTypus.INFO, e, null);
-                    if (operationRemote != null)
-                        operationRemote.Save();
+                    else
+                        log.WriteLog(csLog.LogTypus.ERROR, e, null);
+                    try
+                    {
+                        if (operationRemote != null)
+                            operationRemote.Save();
+                    }
+                    catch (Exception ex)
+                    {
+                        // The record then stays pending as it was.
+                        log.WriteLog(csLog.LogTypus.ERROR, ex, null);
+                    }
+                    // A failed pass waits the same second, so a brief outage is not ten failures.
+                    Thread.Sleep(1000);
                     // On the tenth failed pass in a row the user is warned and the loop is stopped
                     // from its own thread; Dispose skips the Join in that case, since a thread
                     // waiting on itself would never return.
