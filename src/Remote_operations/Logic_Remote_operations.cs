@@ -78,9 +78,9 @@ namespace Remote_operations
                                 // This reads the Result part of the reply; a reply without it
                                 // throws here and lands in the catch below, leaving the record not
                                 // done.
-                                CsSuccess var = JsonConvert.DeserializeObject<CsSuccess>(errorReturn.Result.ToString());
+                                CsSuccess success = JsonConvert.DeserializeObject<CsSuccess>(errorReturn.Result.ToString());
 
-                                if (var != null && var.Success)
+                                if (success != null && success.Success)
                                     operationRemote.Done = true;
                                 else
                                 {
